@@ -150,7 +150,7 @@ namespace DebtorCreditMax.Business
                 {
                     mail.Body += $"{content.Value}\r\n\r\n";
                 }
-                var client = new SmtpClient("pasmtp.tele.dk");
+                var client = new SmtpClient();
                 client.Send(mail);
             }
         }
@@ -209,7 +209,7 @@ namespace DebtorCreditMax.Business
                     m.To.Clear();
                     m.To.Add(debug ? new MailAddress("admin@contoso.example") : new MailAddress("credit@contoso.example", "Credit Department"));
 
-                    var client = new SmtpClient("pasmtp.tele.dk");
+                    var client = new SmtpClient();
                     client.Send(m);
                 }
             }
