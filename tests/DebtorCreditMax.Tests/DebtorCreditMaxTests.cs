@@ -7,7 +7,7 @@ using DebtorCreditMax.Data;
 using Npgsql;
 using Xunit;
 
-// One database for all tests.
+// One database and one mail folder for all tests.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace DebtorCreditMax.Tests
@@ -39,6 +39,18 @@ namespace DebtorCreditMax.Tests
         static object CreditMax1002()
         {
             return Sql("SELECT creditmax FROM debtor WHERE debtorno = '1002'");
+        }
+
+        // The mails that the stand-in relay received while send ran.
+        static string[] Mails(Action send)
+        {
+            var folder = "/tmp/debtorcreditmax-mail/new";
+            foreach (var file in Directory.GetFiles(folder))
+            {
+                File.Delete(file);
+            }
+            send();
+            return Directory.GetFiles(folder).Select(File.ReadAllText).ToArray();
         }
 
         [Fact]
@@ -77,6 +89,44 @@ namespace DebtorCreditMax.Tests
             Assert.Equal(1000.00M, debtor.CountableOrders.Sum(o => o.OrderAmount));
             // Invoices older than a year are left out of the calculated max.
             Assert.Equal(200.00M, debtors["1003"].CalculatedCreditMax);
+        }
+
+        [Fact]
+        public void MainDebugMailsSummaryAndNotificationsToAdmin()
+        {
+            var mails = Mails(() => Program.Main(new[] { "--debug" }));
+
+            var summary = mails.Single(m => m.Contains("Subject: Kredit-maks justering"));
+            Assert.Contains("BLOCKING - 5001: 400.00", summary);
+            Assert.Contains("BLOCKING - 5004: 700.00", summary);
+            Assert.Contains(" RELEASE - 5005: 150.00", summary);
+            Assert.Equal(2, mails.Count(m => m.Contains("Subject: Information vedr. jeres")));
+            Assert.All(mails, m => Assert.Contains("To: admin@contoso.example", m));
+            Assert.Equal(SampleOrders, Orders());
+        }
+
+        [Fact]
+        public void SendNotificationMail()
+        {
+            Func<decimal, decimal, DebtorRow> debtor = (outstanding, balance) => new DebtorRow
+            {
+                DebtorNo = "1002",
+                DebtorName = "Hansen El A/S",
+                Email = "faktura@hansenel.example",
+                CalculatedCreditMax = 1000.00M,
+                Balance = balance,
+                OutstandingAmount = outstanding
+            };
+
+            Assert.Empty(Mails(() => DebtorHandler.SendNotificationMail(debtor(500.00M, 1000.00M), true)));
+            Assert.Contains("Subject: Information vedr. jeres forfaldne saldo hos Contoso.", Mails(() => DebtorHandler.SendNotificationMail(debtor(500.01M, 0), true)).Single());
+            Assert.Contains("Subject: Information vedr. jeres overskredne kreditmaks hos Contoso.", Mails(() => DebtorHandler.SendNotificationMail(debtor(0, 1000.01M), true)).Single());
+
+            var mail = Mails(() => DebtorHandler.SendNotificationMail(debtor(500.01M, 1000.01M))).Single();
+            Assert.Contains("Subject: Information vedr. jeres forfaldne saldo & overskredne kreditmaks hos Contoso.", mail);
+            Assert.Contains("To: \"Credit Department\" <credit@contoso.example>", mail);
+            Assert.DoesNotContain("[", mail);
+            Assert.Contains("content-ID: <ew.jpg>", mail);
         }
     }
 }
