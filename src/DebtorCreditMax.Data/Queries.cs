@@ -13,7 +13,7 @@ namespace DebtorCreditMax.Data
             using (var connection = Open())
             {
                 var command = Command(connection, @"SELECT d.debtorno, d.debtorname, d.email, d.creditmax,
-                        round(COALESCE(sum(e.amount) FILTER (WHERE e.amount > 0 AND e.entrydate > CURRENT_DATE - 365), 0) / 6, 2),
+                        round(COALESCE(sum(e.amount) FILTER (WHERE e.amount > 0 AND e.entrydate >= CURRENT_DATE - 365), 0) / 6, 2),
                         COALESCE(sum(e.amount), 0.00),
                         COALESCE(sum(e.amount) FILTER (WHERE e.duedate < CURRENT_DATE), 0.00)
                     FROM debtor d LEFT JOIN debtorentry e ON e.debtorno = d.debtorno
