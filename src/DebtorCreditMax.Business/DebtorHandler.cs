@@ -12,11 +12,11 @@ namespace DebtorCreditMax.Business
 {
     public static class DebtorHandler
     {
-        static StringBuilder _tmp;
+        static StringBuilder _debtorLog;
         static void log(string str = "")
         {
             System.Console.WriteLine(str);
-            _tmp.AppendLine(str);
+            _debtorLog.AppendLine(str);
         }
 
         static readonly decimal OutstandingAmountTolerance = 500.00M;
@@ -24,19 +24,19 @@ namespace DebtorCreditMax.Business
         public static Dictionary<DebtorRow, string> AdjustDebtors(bool debug, bool verbose = false, string debugDebtor = null)
         {
             var changedDebtors = new Dictionary<DebtorRow, string>();
-            _tmp = new StringBuilder();
+            _debtorLog = new StringBuilder();
 
-            foreach (var tmp in Queries.GetDebtors(debugDebtor))
+            foreach (var debtor in Queries.GetDebtors(debugDebtor))
             {
                 log("====================================");
-                log(tmp.Value.ToString());
+                log(debtor.Value.ToString());
 
-                if (tmp.Value.CreditMax < tmp.Value.CalculatedCreditMax)
+                if (debtor.Value.CreditMax < debtor.Value.CalculatedCreditMax)
                 {
-                    log($"Changing creditmax from {tmp.Value.CreditMax} to {tmp.Value.CalculatedCreditMax}");
+                    log($"Changing creditmax from {debtor.Value.CreditMax} to {debtor.Value.CalculatedCreditMax}");
                     if (!debug)
                     {
-                        tmp.Value.SetCreditMax(tmp.Value.CalculatedCreditMax);
+                        debtor.Value.SetCreditMax(debtor.Value.CalculatedCreditMax);
                     }
                 }
                 else
@@ -49,9 +49,9 @@ namespace DebtorCreditMax.Business
 
                 var releasedAmount = 0.00M;
 
-                if (tmp.Value.OutstandingAmount > OutstandingAmountTolerance)
+                if (debtor.Value.OutstandingAmount > OutstandingAmountTolerance)
                 {
-                    foreach (var o in tmp.Value.Orders.Values)
+                    foreach (var o in debtor.Value.Orders.Values)
                     {
                         if (o.InvReady)
                         {
@@ -68,11 +68,11 @@ namespace DebtorCreditMax.Business
                         }
                     }
                 }
-                else if (tmp.Value.Balance + tmp.Value.CountableOrders.Sum(p => p.OrderAmount) >= tmp.Value.CalculatedCreditMax && tmp.Value.OutstandingAmount <= OutstandingAmountTolerance)
+                else if (debtor.Value.Balance + debtor.Value.CountableOrders.Sum(p => p.OrderAmount) >= debtor.Value.CalculatedCreditMax && debtor.Value.OutstandingAmount <= OutstandingAmountTolerance)
                 {
-                    foreach (var o in tmp.Value.Orders.Values)
+                    foreach (var o in debtor.Value.Orders.Values)
                     {
-                        if (tmp.Value.Balance + releasedAmount + o.OrderAmount >= tmp.Value.CalculatedCreditMax && o.InvReady)
+                        if (debtor.Value.Balance + releasedAmount + o.OrderAmount >= debtor.Value.CalculatedCreditMax && o.InvReady)
                         {
                             log("BLOCKING - " + o);
                             if (!debug)
@@ -80,7 +80,7 @@ namespace DebtorCreditMax.Business
                                 o.RemoveReadyAndSetBlocked();
                             }
                         }
-                        else if (tmp.Value.Balance + releasedAmount + o.OrderAmount < tmp.Value.CalculatedCreditMax && o.InvBlocked && o.InvBlocked)
+                        else if (debtor.Value.Balance + releasedAmount + o.OrderAmount < debtor.Value.CalculatedCreditMax && o.InvBlocked && o.InvBlocked)
                         {
                             log(" RELEASE - " + o);
                             releasedAmount += o.OrderAmount;
@@ -97,11 +97,11 @@ namespace DebtorCreditMax.Business
                         }
                     }
                 }
-                else if (tmp.Value.Balance < tmp.Value.CalculatedCreditMax && tmp.Value.OutstandingAmount <= OutstandingAmountTolerance)
+                else if (debtor.Value.Balance < debtor.Value.CalculatedCreditMax && debtor.Value.OutstandingAmount <= OutstandingAmountTolerance)
                 {
-                    foreach (var o in tmp.Value.Orders.Values)
+                    foreach (var o in debtor.Value.Orders.Values)
                     {
-                        if (tmp.Value.Balance + releasedAmount + o.OrderAmount < tmp.Value.CalculatedCreditMax && o.InvBlocked)
+                        if (debtor.Value.Balance + releasedAmount + o.OrderAmount < debtor.Value.CalculatedCreditMax && o.InvBlocked)
                         {
                             log(" RELEASE - " + o);
                             releasedAmount += o.OrderAmount;
@@ -123,17 +123,17 @@ namespace DebtorCreditMax.Business
 
                 if (!verbose)
                 {
-                    if (tmp.Value.Orders.Count > 0)
+                    if (debtor.Value.Orders.Count > 0)
                     {
-                        changedDebtors.Add(tmp.Value, _tmp.ToString());
+                        changedDebtors.Add(debtor.Value, _debtorLog.ToString());
                     }
                 }
                 else
                 {
-                    changedDebtors.Add(tmp.Value, _tmp.ToString());
+                    changedDebtors.Add(debtor.Value, _debtorLog.ToString());
                 }
 
-                _tmp = new StringBuilder();
+                _debtorLog = new StringBuilder();
             }
 
             return changedDebtors;
