@@ -80,7 +80,7 @@ namespace DebtorCreditMax.Business
                                 o.RemoveReadyAndSetBlocked();
                             }
                         }
-                        else if (debtor.Value.Balance + releasedAmount + o.OrderAmount < debtor.Value.CalculatedCreditMax && o.InvBlocked && o.InvBlocked)
+                        else if (debtor.Value.Balance + releasedAmount + o.OrderAmount < debtor.Value.CalculatedCreditMax && o.InvBlocked)
                         {
                             log(" RELEASE - " + o);
                             releasedAmount += o.OrderAmount;
