@@ -144,7 +144,7 @@ namespace DebtorCreditMax.Business
             using (var mail = new MailMessage("reports@contoso.example", "admin@contoso.example"))
             {
                 mail.IsBodyHtml = false;
-                mail.Subject = $"Kredit-maks justering {DateTime.Now.ToString("")}";
+                mail.Subject = $"Kredit-maks justering {DateTime.Now}";
 
                 foreach (var content in contentDict)
                 {
