@@ -192,7 +192,7 @@ namespace DebtorCreditMax.Business
                     m.AlternateViews.Add(av);
 
                     var mailType = isOutstandingExceeded ? "forfaldne saldo" : string.Empty;
-                    if (mailType.Length > 0 & isCreditMaxExceeded)
+                    if (mailType.Length > 0 && isCreditMaxExceeded)
                     {
                         mailType += " & overskredne kreditmaks";
                     }
