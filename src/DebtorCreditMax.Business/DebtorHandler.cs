@@ -41,7 +41,7 @@ namespace DebtorCreditMax.Business
                 }
                 else
                 {
-                    log($"Not changing creditmax");
+                    log("Not changing creditmax");
                 }
 
                 log("------------------------------------");
